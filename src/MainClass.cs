@@ -168,8 +168,8 @@ namespace Smdn.Applications.MailReassembler {
         if (baseName.Length == 0)
           baseName = "reassembled";
 
-        // Without /f the file goes into the source directory, where a later run would pick it up
-        // as another *.eml fragment.
+        // Without /f the file goes into the source directory; a later run loads it too, but passes
+        // it over as it is no fragment.
         path = Path.Combine(directory, baseName + ".eml");
       }
 

@@ -1,0 +1,4 @@
+namespace Smdn.Formats.Mime {
+  public interface IMimeMessage {
+  }
+}

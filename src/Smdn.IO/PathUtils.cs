@@ -1,0 +1,11 @@
+using System;
+using System.IO;
+
+namespace Smdn.IO {
+  public static class PathUtils {
+    public static string RemoveInvalidFileNameChars(string name)
+    {
+      return String.Concat(name.Split(Path.GetInvalidFileNameChars()));
+    }
+  }
+}
