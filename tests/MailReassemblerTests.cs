@@ -21,7 +21,7 @@ namespace Smdn.Applications.MailReassembler.Tests {
     }
 
     // Splits the mail into three fragments and writes those whose number is given, in that order,
-    // under names that sort against the numbers.
+    // as z.eml, y.eml, ..., so that neither the file names nor the writing order follow the numbers.
     private static string WriteFragments(string inner, params int[] numbers)
     {
       var directory = Directory.CreateTempSubdirectory().FullName;
@@ -81,9 +81,11 @@ namespace Smdn.Applications.MailReassembler.Tests {
       Assert.Contains("From: outer1@example.com", mail);
       Assert.DoesNotContain("inner@example.com", mail);
 
-      File.WriteAllText(saved, "Subject: old\r\n\r\nold\r\n");
+      var old = "Subject: old\r\n\r\nold\r\n";
+
+      File.WriteAllText(saved, old);
       Assert.Contains("保存しませんでした。", Run("n\n", directory).Output);
-      Assert.Contains("old", File.ReadAllText(saved));
+      Assert.Equal(old, File.ReadAllText(saved));
 
       Run("y\n", directory);
       Assert.Equal(mail, File.ReadAllText(saved));
