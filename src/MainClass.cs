@@ -20,8 +20,9 @@ namespace Smdn.Applications.MailReassembler {
       for (var i = 0; i < args.Length; i++) {
         switch (args[i]) {
           case "/f":
-            // Reads the next argument as the file name; if /f is the last argument, this index is
-            // out of range.
+            if (args.Length <= i + 1)
+              Usage("/f の後に保存するファイル名を指定してください。");
+
             basePath = args[++i];
             break;
           case "/?":
